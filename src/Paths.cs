@@ -1,5 +1,6 @@
 using System;
 using SupportConsole.Core;
+using SupportConsole.Ui;
 
 namespace SupportConsole
 {
