@@ -21,9 +21,6 @@ namespace SupportConsole.Core
         private const int WM_CLOSE = 0x0010;
         private const int SW_MINIMIZE = 6;
 
-        private delegate bool 창하나(IntPtr 창, IntPtr 덤);
-
-        [DllImport("user32.dll")] private static extern bool EnumWindows(창하나 받는법, IntPtr 덤);
         [DllImport("user32.dll")] private static extern bool IsWindow(IntPtr 창);
         [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr 창);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextLengthW(IntPtr 창);
@@ -37,7 +34,7 @@ namespace SupportConsole.Core
         // 보이는 RustDesk 본체 창. 없으면 0.
         public static IntPtr 본체창찾기()
         {
-            foreach (IntPtr 창 in 보이는창들())
+            foreach (IntPtr 창 in SupportConsole.Ui.앞으로.지금창들())
             {
                 if (제목(창) == 본체창제목) { return 창; }
             }
@@ -61,7 +58,7 @@ namespace SupportConsole.Core
         // 이 번호를 보여 주는 RustDesk 원격 창. 없으면 0.
         public static IntPtr 찾기(string 번호)
         {
-            foreach (IntPtr 창 in 보이는창들())
+            foreach (IntPtr 창 in SupportConsole.Ui.앞으로.지금창들())
             {
                 string 글 = 제목(창);
                 // 번호로 시작하는 다른 프로그램 창(웹 브라우저 등)을 잡지 않게 원격 창 표시도 본다
@@ -127,24 +124,13 @@ namespace SupportConsole.Core
         {
             if (프로세스번호들 == null || 프로세스번호들.Count == 0) { return 0; }
             int 수 = 0;
-            foreach (IntPtr 창 in 보이는창들())
+            foreach (IntPtr 창 in SupportConsole.Ui.앞으로.지금창들())
             {
                 uint 프로세스번호;
                 GetWindowThreadProcessId(창, out 프로세스번호);
                 if (프로세스번호들.Contains((int)프로세스번호) && 제목번호(제목(창)).Length > 0) { 수++; }
             }
             return 수;
-        }
-
-        private static List<IntPtr> 보이는창들()
-        {
-            List<IntPtr> 창들 = new List<IntPtr>();
-            EnumWindows((창, 덤) =>
-            {
-                if (IsWindowVisible(창)) { 창들.Add(창); }
-                return true;
-            }, IntPtr.Zero);
-            return 창들;
         }
 
         // ----- RustDesk 설정 -----
