@@ -802,7 +802,7 @@ namespace SupportConsole.Ui
             _다시연결중 = true;
             _설치끝처리함 = true;
             목록다시읽기필요 = true;
-            _설치거래처id = 상태.CustomerId;
+            _설치거래처id = 상태.CustomerId > 0 ? 상태.CustomerId : (int?)null;
             bool 닫음 = false;
             잠그기(true, "");
             try

@@ -210,7 +210,7 @@ namespace SupportConsole.Ui
                         break;
 
                     case SupportConsole.Core.새판할일.못쓰는자리:
-                        새판줄보이기("도우미가 제대로 켜지지 않았습니다. 직원에게 말해 주세요.", false);
+                        새판줄보이기(새판하기.문구.못쓰는자리, false);
                         break;
 
                     case SupportConsole.Core.새판할일.받기:
@@ -259,7 +259,7 @@ namespace SupportConsole.Ui
 
             if (적던글있나())
             {
-                새판줄보이기("", true);    // 치는 중에는 끊지 않고 다음 확인에 다시 맡긴다
+                새판줄보이기(새판하기.문구.열린창, true);    // 치는 중에는 끊지 않고 다음 확인에 다시 맡긴다
                 return;
             }
             if (!System.IO.File.Exists(_받아둔파일))
@@ -291,7 +291,7 @@ namespace SupportConsole.Ui
             _받아둔쪽지 = null; _받아둔파일 = null;
             새판단추.IsEnabled = true;
             새판단추.Content = "지금 바꾸기";
-            if (!_닫혔다) 새판줄보이기("", false);
+            if (!_닫혔다) 새판줄보이기(새판하기.문구.못바꿨다, false);
         }
 
         private void 새판줄보이기(string 글, bool 단추보이기)
