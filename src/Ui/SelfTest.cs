@@ -256,7 +256,7 @@ public static class 자가점검
     }
 
     /// <summary>명령창(cmd/PowerShell)에서 띄웠을 때 결과가 보이도록 부모의 콘솔에 붙는다. WinExe 라 그냥은 아무것도 보이지 않는다.</summary>
-    private static bool 콘솔에붙기()
+    internal static bool 콘솔에붙기()
     {
         try
         {

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Text;
 using SupportConsole.Core;
 
 namespace SupportConsole.Ui;
@@ -17,11 +15,6 @@ namespace SupportConsole.Ui;
 public static class 켜짐시험
 {
     public const string 스위치 = "--startup-check";
-    private const int 부모의콘솔 = -1;
-
-    [DllImport("kernel32.dll")]
-    private static extern bool AttachConsole(int 프로세스번호);
-
     /// <summary>넘겨받은 인수 가운데 <c>--startup-check</c> 가 있는지.</summary>
     public static bool 켜졌나(string[] 인수들)
     {
@@ -42,7 +35,7 @@ public static class 켜짐시험
         var 결과글 = 어긋난것 == null
             ? "[통과] 켜짐 시험: 판 " + 지금판 + " 이 켜졌고 판 쪽지가 이 exe 와 맞습니다. (" + exe자리 + ")"
             : "[실패] 켜짐 시험: " + 어긋난것;
-        콘솔에붙기();
+        자가점검.콘솔에붙기();
         try { Console.Out.WriteLine(결과글); Console.Out.Flush(); } catch (Exception) { }
         return 어긋난것 == null ? 0 : 1;
     }
@@ -77,19 +70,5 @@ public static class 켜짐시험
                 && !string.IsNullOrWhiteSpace(인수들[i + 1]))
                 return 인수들[i + 1].Trim();
         return null;
-    }
-
-    /// <summary>명령창(cmd/PowerShell)에서 띄웠을 때 결과가 보이도록 부모의 콘솔에 붙는다. 못 붙으면 표준 출력 그대로 둔다.</summary>
-    private static void 콘솔에붙기()
-    {
-        try
-        {
-            if (!AttachConsole(부모의콘솔)) return;
-            var 한글쓰는법 = Encoding.Default;
-            try { var utf8 = new UTF8Encoding(false); Console.OutputEncoding = utf8; 한글쓰는법 = utf8; }
-            catch (Exception) { }
-            Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), 한글쓰는법) { AutoFlush = true });
-        }
-        catch (Exception) { }
     }
 }
