@@ -111,7 +111,7 @@ namespace SupportConsole.Ui
         private void 기본값누름(object sender, RoutedEventArgs e)
         {
             문구숨기기();
-            서버주소칸.Text = "https://support.example/api";
+            서버주소칸.Text = Settings.DefaultServerUrl;
             커서두기(서버주소칸);
         }
 
