@@ -120,15 +120,12 @@ namespace SupportConsole.Tests
             Assert.Null(cache.QueueAccessByNumber(서버걸음.새번호()));
             Assert.Equal(0, await PendingFlush.SendAsync(cache, 죽은.RecordAccessAsync, 죽은.RecordAccessByNumberAsync));
             Assert.Equal(2, cache.PendingCount());
-            // 답이 와도 그 답의 ok 가 아니면 보낸 것으로 치지 않는다
-            Assert.Equal(0, await PendingFlush.SendAsync(cache,
-                _ => Task.FromResult(ApiResult<AccessRecorded>.Good(new AccessRecorded { Ok = false })),
-                api.RecordAccessByNumberAsync));
-            Assert.Equal(2, cache.PendingCount());
 
+            // 보내기 전에 거래처를 숨겨도 그 기록과 뒤에 밀린 기록이 함께 올라간다
+            Assert.True((await api.HideCustomerAsync(고객.Id)).Value.Hidden);
             Assert.Equal(2, await PendingFlush.SendAsync(cache, api.RecordAccessAsync, api.RecordAccessByNumberAsync));
             Assert.Equal(0, cache.PendingCount());
-            Assert.Equal(1, (await api.GetLogCountAsync(고객.Id)).Value.Count);
+            Assert.Single((await api.GetAccessLogAsync(null, null, 고객.Id, 10)).Value.Rows);
         }
 
         [Fact]

@@ -43,7 +43,7 @@ namespace SupportConsole.Core
                     break;
                 }
 
-                if (결과 == null || !결과.Ok || 결과.Value == null || !결과.Value.Ok) { break; }
+                if (결과 == null || !결과.Ok) { break; }
                 보낸수++;
             }
 

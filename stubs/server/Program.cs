@@ -136,7 +136,7 @@ api.MapPost("/access-log", (HttpContext c, 기록입력 입력) => 로그인한(
     string 번호;
     if (입력.CustomerId.HasValue)
     {
-        그 = 판.내고객(나, 입력.CustomerId.Value);
+        그 = 판.고객들.FirstOrDefault(g => g.Id == 입력.CustomerId.Value);   // 숨겼거나 남에게 넘긴 거래처도 밀린 기록은 받는다
         if (그 == null) return 상태.없다();
         번호 = 그.번호;
     }
