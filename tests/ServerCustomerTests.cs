@@ -235,6 +235,11 @@ namespace SupportConsole.Tests
             var 하나만 = (await api.GetAccessLogAsync(null, null, 고객.Id, 1)).Value;
             Assert.Equal(둘째, Assert.Single(하나만.Rows).Id);
             Assert.True(하나만.Truncated);
+
+            // 서버가 UTC(Z)로 보낸 때는 한국 시각(+9)으로 보인다
+            var 밤 = new AccessLogRow { At = "2026-07-15T20:05:11Z" };
+            Assert.Equal("2026-07-16 05:05", new 접속기록줄(밤).시각);
+            Assert.Equal("2026-07-16", new 지난접속줄(밤).날짜);
         }
 
         [Fact]

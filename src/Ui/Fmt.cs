@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Text;
 
 namespace SupportConsole.Ui
@@ -9,6 +11,7 @@ namespace SupportConsole.Ui
     public static class Fmt
     {
         const char 전각0 = '０', 전각9 = '９';
+        static readonly char[] 시차글자 = { 'Z', 'z', '+', '-' };
 
         /// <summary>숫자만 남긴다(보이는 모양은 반각도 전각도)</summary>
         public static string Digits(string s)
@@ -24,25 +27,36 @@ namespace SupportConsole.Ui
         }
 
         /// <summary>
-        /// ISO 줄(2026-07-15T05:00:11Z 꼴)의 앞 16 글자를 날짜와 시각(2026-07-15 05:00)으로.
-        /// 모르는 모양이면 원본을 그대로 둔다.
+        /// ISO 줄(2026-07-15T05:00:11Z 꼴)을 한국 시각의 날짜와 시각(2026-07-15 14:00)으로.
+        /// 시차가 없는 줄은 앞 16 글자를 그대로, 모르는 모양이면 원본을 그대로 둔다.
         /// </summary>
         public static string KstDateTime(string iso)
         {
             if (string.IsNullOrEmpty(iso)) return "";
-            // Only a 'T' at index 10 is checked; e.g. "2026-07-15T05:00:11Z" gives "2026-07-15
-            // 05:00", with no time-zone conversion.
+            var 때 = 한국때(iso);
+            if (때 != null) return 때.Value.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+            // Only a 'T' at index 10 is checked; e.g. "2026-07-15T05:00:11" gives "2026-07-15 05:00".
             if (iso.Length >= 16 && iso[10] == 'T')
                 return iso.Substring(0, 10) + " " + iso.Substring(11, 5);
             return iso;
         }
-        /// <summary>ISO 줄 앞 10 글자(YYYY-MM-DD)만 — 《마지막 접속》칸 계산용</summary>
+        /// <summary>ISO 줄의 한국 날짜(YYYY-MM-DD)만 — 《마지막 접속》칸 계산용</summary>
         public static string KstDate(string iso)
         {
             if (string.IsNullOrEmpty(iso)) return "";
+            var 때 = 한국때(iso);
+            if (때 != null) return 기간.글자(때.Value.Date);
             // Only the dashes at indexes 4 and 7 are checked before cutting to ten characters.
             if (iso.Length >= 10 && iso[4] == '-' && iso[7] == '-') return iso.Substring(0, 10);
             return iso;
+        }
+
+        /// <summary>시각 뒤에 시차(Z, +09:00 따위)가 붙은 ISO 줄이면 한국 시각(+9)으로 옮긴 때, 아니면 null</summary>
+        private static DateTimeOffset? 한국때(string iso)
+        {
+            if (iso.Length < 16 || iso[10] != 'T' || iso.IndexOfAny(시차글자, 16) < 0) return null;
+            if (!DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.None, out var 때)) return null;
+            return 때.ToOffset(TimeSpan.FromHours(9));
         }
 
         /// <summary>

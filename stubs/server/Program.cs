@@ -456,7 +456,7 @@ class 상태
 
     public int 다음번호() => ++마지막번호;
 
-    // 프로그램의 Fmt 가 읽는 꼴: 한국 시각의 ISO 줄, 앞 16 글자가 날짜와 시각.
+    // 한국 시각(+09:00)의 ISO 줄. 접속 기록은 앞 10 글자(한국 날짜)로 거른다.
     public static DateTimeOffset 지금() => DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(9));
     public static string 때글(DateTimeOffset 때) => 때.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
     public static string 숫자만(string 글) => new string((글 ?? "").Where(char.IsAsciiDigit).ToArray());
