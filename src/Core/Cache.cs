@@ -52,7 +52,7 @@ namespace SupportConsole.Core
                 // The old owner file is removed before the list is written, so a crash between the
                 // two writes leaves no owner file; LoadCustomers then returns empty instead of
                 // showing the list under the wrong staff member.
-                if (_주인 != null && File.Exists(CustomersOwnerFile)) File.Delete(CustomersOwnerFile);
+                if (File.Exists(CustomersOwnerFile)) File.Delete(CustomersOwnerFile);
                 File.WriteAllText(CustomersFile, s, new UTF8Encoding(true));
                 if (_주인 != null) File.WriteAllText(CustomersOwnerFile, _주인.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), new UTF8Encoding(true));
                 return null; }
