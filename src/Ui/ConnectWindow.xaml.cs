@@ -51,6 +51,7 @@ namespace SupportConsole.Ui
         // 지난 접속 기록과 그 위에 적는 짧은 글
         private int _기록번호;                         // 이번에 남긴 기록의 번호(아직 못 남겼으면 0)
         private int _적어둔기록번호;                   // 서버에 적어 둔 것이 어느 기록의 것인지
+        private string _적어둔글;                      // 서버에 적어 둔 글(다듬은 것)
         private bool _적는중;
         private bool _저장제안을접었다;                // 이번에 저장을 권한 걸 안 한다고 말한 뒤에는 권하지 않는다(창을 다시 열면 다시 권한다)
         public const int 끊긴창닫기신호수 = 3;
@@ -339,7 +340,8 @@ namespace SupportConsole.Ui
         {
             if (_적는중) { return true; }
             if (적기칸.Visibility != Visibility.Visible) { return false; }
-            return 적기.다듬기(적을내용.Text).Length > 0 && _적어둔기록번호 != _기록번호;
+            string 글 = 적기.다듬기(적을내용.Text);
+            return 글.Length > 0 && (_적어둔기록번호 != _기록번호 || 글 != _적어둔글);
         }
 
         private async void 접속누름(object sender, RoutedEventArgs e)
@@ -640,6 +642,7 @@ namespace SupportConsole.Ui
                 if (!응답.Ok) { 적기알림쓰기(응답.Message); return; }
                 _적어둔기록번호 = 글.Length > 0 ? _기록번호 : 0;
                 if (응답.Value != null) { 적을내용.Text = 응답.Value.Note ?? ""; }
+                _적어둔글 = 적기.다듬기(적을내용.Text);
                 적기알림쓰기(글.Length > 0 ? "적어 두었습니다." : "적어 둔 내용을 지웠습니다.");
             }
             finally
