@@ -8,17 +8,17 @@ namespace SupportConsole.Ui
 {
     // 설정 창. 서버 주소를 바꾸거나, RustDesk 프로그램의 위치를 바꾼다.
     // 로그인한 뒤에 열면 회사 전체의 바탕화면 아이콘 설정도 보여 주고, 관리자는 그것을 바꿀 수 있다.
-    // 저장하면 settings.json에 그대로 쓴다(이슈 20 — Save()의 돌려주는 글).
+    // 저장하면 settings.json에 그대로 쓴다(Save()의 돌려주는 글).
     public partial class SettingsWindow : Window
     {
         private readonly SupportConsole.Core.Settings _설정;
-        private readonly string _처음주소;   // 이슈 56 — 저장할 때 「바뀌었나」를 보려고 처음 값을 기억한다
+        private readonly string _처음주소;   // 저장할 때 「바뀌었나」를 보려고 처음 값을 기억한다
         private readonly Session _세션;
-        private bool _회사설정읽음;     // 이슈 73 — 읽지 못했으면 저장해도 아이콘 설정은 건드리지 않는다
-        private bool _처음켬;          // 이슈 73 — 처음 값(바뀌었나 보려고)
+        private bool _회사설정읽음;     // 읽지 못했으면 저장해도 아이콘 설정은 건드리지 않는다
+        private bool _처음켬;          // 처음 값(바뀌었나 보려고)
         private string _처음이름;
         private bool _저장중;
-        private bool _닫혔다;   // 이슈 90 — 창이 닫힌 뒤에 끝난 비동기 작업이 창을 건드리지 않게
+        private bool _닫혔다;   // 창이 닫힌 뒤에 끝난 비동기 작업이 창을 건드리지 않게
 
         protected override void OnClosed(EventArgs e)
         {
@@ -32,13 +32,13 @@ namespace SupportConsole.Ui
         public SettingsWindow(SupportConsole.Core.Settings 설정, Session 세션 = null)
         {
             InitializeComponent();
-            Title = AppInfo.WindowTitle("설정");   // 이슈 67
+            Title = AppInfo.WindowTitle("설정");
             _설정 = 설정;
             _세션 = 세션;
             _처음주소 = (설정.ServerUrl ?? "").Trim();
             서버주소칸.Text = _처음주소;
             위치칸.Text = 설정.RustDeskPath ?? "";
-            // MD3.2 — 아이콘 설정: 바뀌면 서버에 쓰인다(회사에 하나), 이름은 켜야 쓰인다
+            // 아이콘 설정: 바뀌면 서버에 쓰인다(회사에 하나), 이름은 켜야 쓰인다
             아이콘상자.Content = "직원이 접속하면 고객 바탕화면에 아이콘 만들기";
             아이콘상자설명.설명 = "고객 PC 바탕화면에 아이콘을 만듭니다. 고객이 다음에 그것만 누르면 원격지원을 받을 수 있습니다. 이미 있으면 만들지 않고, 깨끗이 지우면 같이 지웁니다. 이름을 바꾸면 새로 만드는 아이콘부터 바뀝니다. 회사 전체에 하나뿐인 설정입니다.";
             아이콘이름글.Text = "아이콘 이름";
@@ -46,7 +46,7 @@ namespace SupportConsole.Ui
             창자리.화면안에두기(this);
         }
 
-        // 이슈 73 — 로그인해서 연 설정 창이면 회사 설정도 채운다(로그인 화면에서 여는 설정은 세션이 없다).
+        // 로그인해서 연 설정 창이면 회사 설정도 채운다(로그인 화면에서 여는 설정은 세션이 없다).
         // 창이 뜬 뒤(Loaded)에 읽기 시작한다.
         private void 창이뜨면(object sender, RoutedEventArgs e)
         {
@@ -63,7 +63,7 @@ namespace SupportConsole.Ui
             catch (Exception) { 결과 = null; }   // 어떤 예외도 — 설정 창에 찢김이 번지지 않게
             // The request outlives the window. Once closed, the result is dropped instead of
             // touching controls.
-            if (_닫혔다) return;    // 이슈 90 — 읽는 동안 창이 닫혔으면 아무것도 하지 않는다
+            if (_닫혔다) return;    // 읽는 동안 창이 닫혔으면 아무것도 하지 않는다
             if (결과 == null || !결과.Ok || 결과.Value == null)
             {
                 형편쓰기("서버에서 읽지 못했습니다. 잠시 뒤 다시 열어 주세요.");
@@ -131,7 +131,7 @@ namespace SupportConsole.Ui
 
         private async void 저장누름(object sender, RoutedEventArgs e)
         {
-            if (_저장중) return;   // 이슈 89 — 연타로 저장 두 번 겹치지 않게(같은 patch가 서버에 두 번 간다)
+            if (_저장중) return;   // 연타로 저장 두 번 겹치지 않게(같은 patch가 서버에 두 번 간다)
             string 주소 = (서버주소칸.Text ?? "").Trim();
             string 오류 = 설정검사.서버주소확인(주소);
             if (오류 != null)
@@ -142,8 +142,8 @@ namespace SupportConsole.Ui
             }
             // Compared against the trimmed address captured at open. Whitespace-only edits
             // therefore do not count as a change.
-            bool 주소가바뀌나 = 주소 != _처음주소;   // 이슈 56 — 저장한 뒤 호출한 쪽에 알린다
-            // 이슈 56 — 회사 설정(서버 저장)을 settings.json 저장보다 앞에 한다.
+            bool 주소가바뀌나 = 주소 != _처음주소;   // 저장한 뒤 호출한 쪽에 알린다
+            // 회사 설정(서버 저장)을 settings.json 저장보다 앞에 한다.
             // 서버가 거부했는데 settings.json만 새 주소로 바뀌면, 다시 열었을 때 거부된 아이콘 설정을
             // 저장된 것처럼 보이게 된다.
             bool 켬 = 아이콘상자.IsChecked == true;
@@ -154,7 +154,7 @@ namespace SupportConsole.Ui
             if (_회사설정읽음 && _세션 != null && _세션.Me != null && _세션.Me.IsAdmin
                 && 회사설정판단.바꿨나(_처음켬, _처음이름, 켬, 이름))
             {
-                _저장중 = true;   // 이슈 89 — 저장 버튼·취소를 잠근다
+                _저장중 = true;   // 저장 버튼·취소를 잠근다
                 저장단추.IsEnabled = 취소단추.IsEnabled = false;
                 문구숨기기();
                 ApiResult<CompanySettings> 회사;
@@ -168,7 +168,7 @@ namespace SupportConsole.Ui
                     _저장중 = false;
                     저장단추.IsEnabled = 취소단추.IsEnabled = true;
                 }
-                if (_닫혔다) return;    // 이슈 90 — 저장하는 동안 창이 닫혔으면 더 하지 않는다
+                if (_닫혔다) return;    // 저장하는 동안 창이 닫혔으면 더 하지 않는다
                 // On refusal, settings.json is left as it was. The window stays open so the user
                 // can correct the values and save again.
                 if (!회사.Ok) { 알리기(회사.Message); return; }   // 설정은 그대로 둔다 — 고치고 다시 저장
@@ -184,7 +184,7 @@ namespace SupportConsole.Ui
             string 되돌림 = _설정.Save();
             if (되돌림 != null)
             {
-                // 이슈 36 — 실패해도 창을 닫지 않는다 — 고쳐서 다시 저장할 수 있게
+                // 실패해도 창을 닫지 않는다 — 고쳐서 다시 저장할 수 있게
                 // (닫으면 「설정이 저장되었습니다」만 남고 조용히 안 남아 있던 일이 있었다)
                 알리기(되돌림);
                 return;
@@ -214,12 +214,12 @@ namespace SupportConsole.Ui
         }
     }
 
-    // 설정 창의 서버 주소 검사(이슈 53).
+    // 설정 창의 서버 주소 검사.
     // 비었거나 http:// · https:// 로 시작하지 않는 주소는 저장하지 않는다 — 서버에 닿지 못하는 주소가
     // 파일에 남으면 로그인 창이 늘 실패한다.
     public static class 설정검사
     {
-        public const string 주소를바꿨다 = "서버 주소를 바꿨습니다. 다시 로그인해 주세요.";   // 이슈 64 — 설정 창과 로그인 창의 「방금 바꿨다」 배지
+        public const string 주소를바꿨다 = "서버 주소를 바꿨습니다. 다시 로그인해 주세요.";   // 설정 창과 로그인 창의 「방금 바꿨다」 배지
 
         // 틀리면 화면에 띄울 글, 괜찮으면 null
         public static string 서버주소확인(string 주소)
@@ -234,7 +234,7 @@ namespace SupportConsole.Ui
         }
     }
 
-    // MD3.2 — 회사 설정(서버에 하나)을 저장 버튼이 서버에 보내야 하는지 (이슈 73)
+    // 회사 설정(서버에 하나)을 저장 버튼이 서버에 보내야 하는지
     // — 바뀌지 않았으면 보내지 않는다
     public static class 회사설정판단
     {

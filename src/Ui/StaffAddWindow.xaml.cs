@@ -5,15 +5,15 @@ using SupportConsole.Core;
 
 namespace SupportConsole.Ui
 {
-    // UI 035 — 직원 추가 창(관리자)
+    // 직원 추가 창(관리자)
     // 성공하면 목록을 다시 읽는다 — 임시 비밀번호는 저장되지 않으므로 목록에는 필드가 없다.
     // 임시 비밀번호는 넣은 직후 이 창에서 한 번만 보여 준다(TempPasswordWindow).
     public partial class StaffAddWindow : Window
     {
         private readonly Session _세션;
-        private bool _닫혔다;   // 이슈 90 — 닫힌 뒤에 끝난 요청이 창을 건드리지 않게
+        private bool _닫혔다;   // 닫힌 뒤에 끝난 요청이 창을 건드리지 않게
 
-        // 보낸 요청은 끝까지 가게 두고, 창이 닫혔다는 것만 적어 둔다(이슈 90)
+        // 보낸 요청은 끝까지 가게 두고, 창이 닫혔다는 것만 적어 둔다
         protected override void OnClosed(System.EventArgs e)
         {
             _닫혔다 = true;
@@ -22,23 +22,23 @@ namespace SupportConsole.Ui
 
         public bool NeedLogin { get; private set; }
 
-        // 목록을 다시 읽어야 하나 — 요청을 보낸 뒤 닫히거나 실패해도 목록이 어긋나지 않게(이슈 78)
+        // 목록을 다시 읽어야 하나 — 요청을 보낸 뒤 닫히거나 실패해도 목록이 어긋나지 않게
         public bool 목록다시읽기필요 { get; private set; }
 
         public StaffAddWindow(Session 세션)
         {
             InitializeComponent();
-            Title = AppInfo.WindowTitle("직원 추가");   // 이슈 67
+            Title = AppInfo.WindowTitle("직원 추가");
             _세션 = 세션;
             안내문구.Text = "새 직원을 넣습니다. 임시 비밀번호는 넣은 뒤 한 번만 보여 드립니다.";
             아이디안내.Text = "영문·숫자 3~30자 · 나중에 바꿀 수 없습니다";
-            // 이슈 46 — 관리자에 걸린 성질(직원 관리를 맡김)은 칸 이름에도 붙인다
+            // 관리자에 걸린 성질(직원 관리를 맡김)은 칸 이름에도 붙인다
             설명표시.붙이기(관리자안내, "직원 관리를 맡깁니다 — 필요한 분에게만",
                 "관리자는 직원을 넣고, 비밀번호를 초기화하고, 중지·삭제할 수 있습니다.");
             창자리.화면안에두기(this);
         }
 
-        // UI 035 — 창이 뜨면 아이디 칸에 커서를 둔다
+        // 창이 뜨면 아이디 칸에 커서를 둔다
         private void 창이뜨면(object sender, RoutedEventArgs e) => 커서두기(아이디칸);
 
         // 칸을 나서면 양쪽 끝의 공백을 떼 놓는다.
@@ -54,7 +54,7 @@ namespace SupportConsole.Ui
             if (칸.Text != 다듬은것) 칸.Text = 다듬은것;
         }
 
-        // UI 036·039 — 글자 조건을 맞춘 뒤 보낸다(조건과 문구는 StaffInputCheck)
+        // 글자 조건을 맞춘 뒤 보낸다(조건과 문구는 StaffInputCheck)
         private async void 추가누름(object sender, RoutedEventArgs e)
         {
             StaffInputCheck.Result 형편 = StaffInputCheck.Apply(아이디칸.Text, 이름칸.Text);
@@ -78,11 +78,11 @@ namespace SupportConsole.Ui
 
                 // Set before awaiting, so even if the window closes or the request fails, the
                 // caller still reloads the list.
-                목록다시읽기필요 = true;   // 보내는 순간부터 — 닫혀도 목록을 다시 읽게(이슈 78)
+                목록다시읽기필요 = true;   // 보내는 순간부터 — 닫혀도 목록을 다시 읽게
                 ApiResult<StaffCreated> 결과 = await _세션.Api.AddStaffAsync(보낼것);
                 // The window may have closed during the request. The reload flag above is already
                 // set, so only the UI is skipped.
-                if (_닫혔다) return;   // 이슈 90 — 닫힌 창은 건드리지 않는다(목록 다시 읽기는 위에서 이미 정했다)
+                if (_닫혔다) return;   // 닫힌 창은 건드리지 않는다(목록 다시 읽기는 위에서 이미 정했다)
 
                 if (!결과.Ok)
                 {
@@ -99,8 +99,8 @@ namespace SupportConsole.Ui
                     return;
                 }
 
-                // UI 037·043 — 임시 비밀번호는 다시 보여 주지 않는다. 모르고 닫으면 「비밀번호 초기화」로 새로 받아야 한다.
-                // 이슈 42 — 이름·아이디는 서버가 돌려준 직원에서 읽는다(없으면 보낸 값)
+                // 임시 비밀번호는 다시 보여 주지 않는다. 모르고 닫으면 「비밀번호 초기화」로 새로 받아야 한다.
+                // 이름·아이디는 서버가 돌려준 직원에서 읽는다(없으면 보낸 값)
                 Staff 새직원 = 결과.Value != null ? 결과.Value.Staff : null;
                 // Prefer the server's copy of the name and ID. Fall back to what was sent when no
                 // staff object came back.
@@ -121,7 +121,7 @@ namespace SupportConsole.Ui
                 }
                 // Checked again because the password dialog is modal, and this window may close
                 // while it is open.
-                if (_닫혔다) return;   // 이슈 90 — 비밀번호 창을 보는 동안 닫혔으면
+                if (_닫혔다) return;   // 비밀번호 창을 보는 동안 닫혔으면
                 DialogResult = true;
             }
             finally
@@ -162,7 +162,7 @@ namespace SupportConsole.Ui
         }
     }
 
-    // UI 036·039 — 추가 창의 글자 수·문구
+    // 추가 창의 글자 수·문구
     public static class StaffInputCheck
     {
         public const int 이름최대 = 60;

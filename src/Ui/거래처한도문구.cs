@@ -1,7 +1,7 @@
 namespace SupportConsole.Ui
 {
     /// <summary>
-    /// 등록 한도 숫자를 화면에서 어떻게 보여 줄지 정합니다. 이 파일만으로 끝나야 해서 다른 파일에 기대지 않습니다.
+    /// 등록 한도 숫자를 화면에서 어떻게 보여 줄지 정합니다.
     /// </summary>
     public static class 거래처한도문구
     {
