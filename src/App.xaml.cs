@@ -90,27 +90,27 @@ namespace SupportConsole
         {
             try
             {
-                string 예전꼴 = 새판바꾸기.새판으로켜졌나(인수);
+                string 옛판 = 새판바꾸기.새판으로켜졌나(인수);
                 새판하기.켜진뒤정리(AppInfo.ExePath);
-                if (예전꼴 != null)
+                if (옛판 != null)
                 {
                     새판하기.방금바꾼판 = AppInfo.Version;
-                    기록남기기("새 판으로 켜졌다", 예전꼴 + " → " + AppInfo.Version + " " + AppInfo.ExePath);
+                    기록남기기("새 판으로 켜졌다", 옛판 + " → " + AppInfo.Version + " " + AppInfo.ExePath);
                     return false;
                 }
                 string 서버 = _설정.ServerUrl;
-                var 새판알리기 = Task.Run(() => 새판하기.살피기(
+                var 판단 = Task.Run(() => 새판하기.살피기(
                     서버, AppInfo.Version, AppInfo.ExePath, CancellationToken.None));
-                if (새판알리기.Wait(500) && 새판알리기.Result.할일 != 새판할일.받기)
+                if (판단.Wait(500) && 판단.Result.할일 != 새판할일.받기)
                 {
-                    if (새판알리기.Result.할일 != 새판할일.그대로
-                        && 새판알리기.Result.쪽지 != null)
+                    if (판단.Result.할일 != 새판할일.그대로
+                        && 판단.Result.쪽지 != null)
                         기록남기기("켤 때 새 판이 있으나 바꾸지 않는다",
-                            새판알리기.Result.할일 + " " + 새판알리기.Result.쪽지.판 + " " + AppInfo.ExePath);
+                            판단.Result.할일 + " " + 판단.Result.쪽지.판 + " " + AppInfo.ExePath);
                     return false;
                 }
                 var 새판창 = new 새판창(
-                    새판알리기, 서버, AppInfo.ExePath, AppInfo.Version);
+                    판단, 서버, AppInfo.ExePath, AppInfo.Version);
                 새판창.ShowDialog();
                 return 새판창.새판을띄웠다;
             }
@@ -148,10 +148,10 @@ namespace SupportConsole
                 var 이용자 = 로그인창.Session;
                 if (이용자.Me.MustChangePw)
                 {
-                    var 번경창 = new PasswordWindow(이용자, true);
-                    if (번경창.ShowDialog() != true)
+                    var 비밀번호창 = new PasswordWindow(이용자, true);
+                    if (비밀번호창.ShowDialog() != true)
                     {
-                        if (번경창.NeedLogin) continue;
+                        if (비밀번호창.NeedLogin) continue;
                         if (!끝내기.물어보기(null)) continue;
                         끝내기.RustDesk끄기();
                         Shutdown();

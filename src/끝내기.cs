@@ -24,7 +24,7 @@ namespace SupportConsole
             int 수;
             try { 수 = 원격창세는법(); }
             catch (Exception) { 수 = 0; }
-            return RustDesk함께끄기.끌까(수, 확인 => Say.Ask(주인, RustDesk함께끄기.확인문구(확인)));
+            return RustDesk함께끄기.끌까(수, 원격창수 => Say.Ask(주인, RustDesk함께끄기.확인문구(원격창수)));
         }
 
         public static void RustDesk끄기()

@@ -98,10 +98,10 @@ namespace SupportConsole.Core
             try { EnsureDir(); File.AppendAllText(PendingFile, 한줄 + Environment.NewLine, new UTF8Encoding(true)); return null; }
             catch (Exception) { return QUEUE_WRITE_FAILED_MSG; }
         }
-        public List<PendingAccess> TakePending()
+        public List<PendingAccess> ReadPending()
         {
-            // Despite the name, this reads but never removes; lines are removed only by
-            // ClearPending once the records have been sent.
+            // Reads but never removes; lines are removed only by ClearPending once the records
+            // have been sent.
             try { if (!File.Exists(PendingFile)) return new List<PendingAccess>(); return 내것만(줄을기록으로(File.ReadAllLines(PendingFile))); }
             catch (Exception) { return new List<PendingAccess>(); }
         }
@@ -148,7 +148,7 @@ namespace SupportConsole.Core
             foreach (var p in 전부) if (내것인가(p)) 내.Add(p);
             return 내;
         }
-        public int PendingCount() => TakePending().Count;
+        public int PendingCount() => ReadPending().Count;
 
         /// <summary>
         /// 밀린 내 것의 수. 읽지 못하면 null.
@@ -194,7 +194,7 @@ namespace SupportConsole.Core
                 foreach (var p in 전부)
                 {
                     // Removes the first howMany of this user's lines in file order, matching the
-                    // order TakePending returned them in; other staff members' lines are written
+                    // order ReadPending returned them in; other staff members' lines are written
                     // back unchanged.
                     if (지울 < howMany && 내것인가(p)) { 지울++; continue; }
                     남길전체.Add(p);

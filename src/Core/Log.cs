@@ -75,11 +75,10 @@ namespace SupportConsole.Core
                     .ToString("yyyy-MM-dd HH:mm:ss");
                 // Newlines are flattened so each record takes one line, which lets the tail reader
                 // work by lines.
-                var 잘린내용 = (내용 ?? "")
+                var 펼친내용 = (내용 ?? "")
                     .Replace("\r\n", " ").Replace("\n", " ");
-                var 한줄 = 찍은때 + " | " + 무엇 + " | " + 잘린내용;
-                var 기록 = 한줄 + Environment.NewLine;
-                File.AppendAllText(파일, 기록, new UTF8Encoding(true));
+                var 한줄 = 찍은때 + " | " + 무엇 + " | " + 펼친내용;
+                File.AppendAllText(파일, 한줄 + Environment.NewLine, new UTF8Encoding(true));
             }
             catch (Exception) { }
         }

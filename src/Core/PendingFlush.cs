@@ -19,7 +19,7 @@ namespace SupportConsole.Core
 
             // Entries are sent in queue order, and only a leading run is removed afterwards, so
             // order matters.
-            var 밀린것 = cache.TakePending();
+            var 밀린것 = cache.ReadPending();
             if (밀린것.Count == 0) { return 0; }
 
             var 해볼개수 = Math.Min(밀린것.Count, 한번에최대);
@@ -30,11 +30,11 @@ namespace SupportConsole.Core
                 ApiResult<AccessRecorded> 결과;
                 try
                 {
-                    var 번호 = 밀린것[i];
-                    var 고객번호 = 번호.CustomerId;
+                    var 밀린한건 = 밀린것[i];
+                    var 고객번호 = 밀린한건.CustomerId;
                     결과 = await (고객번호.HasValue
                         ? 보내기(고객번호.Value)
-                        : 번호로보내기(번호.RustdeskId)).ConfigureAwait(false);
+                        : 번호로보내기(밀린한건.RustdeskId)).ConfigureAwait(false);
                 }
                 catch (Exception)
                 {

@@ -206,15 +206,15 @@ namespace SupportConsole.Core
         private static string 감싸기(string 글)
         {
             if (글.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) { return 글; }
-            var 만든이 = new StringBuilder("\"");
-            int 빗금 = 0;
+            var 감싼글 = new StringBuilder("\"");
+            int 역빗금수 = 0;
             foreach (char 칸 in 글)
             {
-                if (칸 == '\\') { 빗금++; continue; }
-                만든이.Append('\\', 칸 == '"' ? 빗금 * 2 + 1 : 빗금).Append(칸);
-                빗금 = 0;
+                if (칸 == '\\') { 역빗금수++; continue; }
+                감싼글.Append('\\', 칸 == '"' ? 역빗금수 * 2 + 1 : 역빗금수).Append(칸);
+                역빗금수 = 0;
             }
-            return 만든이.Append('\\', 빗금 * 2).Append('"').ToString();
+            return 감싼글.Append('\\', 역빗금수 * 2).Append('"').ToString();
         }
     }
 }

@@ -23,7 +23,7 @@ namespace SupportConsole.Core
         // 덩어리로 나눠 받아 어디까지 받았나를 알린다.
         private const int 덩어리 = 64 * 1024;
 
-        private static readonly TimeSpan 기다릴시간 = TimeSpan.FromMinutes(10);
+        private static readonly TimeSpan 받기기다릴시간 = TimeSpan.FromMinutes(10);
 
         // ========================================================
         // 판 쪽지
@@ -355,10 +355,10 @@ namespace SupportConsole.Core
             string 임시 = 받을자리 + ".tmp";
             try
             {
-                string 자료폴더 = Path.GetDirectoryName(받을자리);
-                if (!string.IsNullOrEmpty(자료폴더) && !Directory.Exists(자료폴더))
+                string 폴더 = Path.GetDirectoryName(받을자리);
+                if (!string.IsNullOrEmpty(폴더) && !Directory.Exists(폴더))
                 {
-                    Directory.CreateDirectory(자료폴더);
+                    Directory.CreateDirectory(폴더);
                 }
                 try
                 {
@@ -368,7 +368,7 @@ namespace SupportConsole.Core
                 {
                 }
 
-                using (HttpClient http = new HttpClient { Timeout = 기다릴시간 })
+                using (HttpClient http = new HttpClient { Timeout = 받기기다릴시간 })
                 using (HttpResponseMessage 답 = await http.GetAsync(주소, HttpCompletionOption.ResponseHeadersRead, 멈춤)
                            .ConfigureAwait(false))
                 {
@@ -548,14 +548,14 @@ namespace SupportConsole.Core
         {
             try
             {
-                var 번호들 = new HashSet<int>();
+                var 프로세스번호들 = new HashSet<int>();
                 foreach (var 잡힌것 in 켜진것끄기.찾기(
                     후보(자료폴더, 앱데이터, 로컬앱데이터),
                     자료폴더, 앱데이터, 로컬앱데이터))
                 {
-                    번호들.Add(잡힌것.번호);
+                    프로세스번호들.Add(잡힌것.번호);
                 }
-                return 원격창.열린수(번호들);
+                return 원격창.열린수(프로세스번호들);
             }
             catch (Exception)
             {

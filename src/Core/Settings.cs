@@ -41,7 +41,7 @@ namespace SupportConsole.Core
             _dir = dir;
         }
 
-        private string File_
+        private string SettingsFile
         {
             get { return Path.Combine(_dir, "settings.json"); }
         }
@@ -58,8 +58,8 @@ namespace SupportConsole.Core
         {
             try
             {
-                if (!File.Exists(File_)) { return; }
-                var data = Json.To<SettingsData>(File.ReadAllText(File_));
+                if (!File.Exists(SettingsFile)) { return; }
+                var data = Json.To<SettingsData>(File.ReadAllText(SettingsFile));
                 if (data == null) { return; }
                 if (!string.IsNullOrWhiteSpace(data.ServerUrl))
                 {
@@ -104,7 +104,7 @@ namespace SupportConsole.Core
                 {
                     Directory.CreateDirectory(_dir);
                 }
-                System.IO.File.WriteAllText(File_, text, new System.Text.UTF8Encoding(true));
+                System.IO.File.WriteAllText(SettingsFile, text, new System.Text.UTF8Encoding(true));
                 return null;
             }
             catch (Exception)

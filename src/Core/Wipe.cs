@@ -472,9 +472,9 @@ namespace SupportConsole.Core
         private static void 오류기록모음(string 자료폴더, out int 개수, out long 바이트)
         {
             폴더안파일모음(안전콤바인(자료폴더, "log"), false, out int log개수, out long log바이트);
-            폴더안파일모음(안전콤바인(자료폴더, "error_reports"), false, out int 모음개수, out long 모음바이트);
-            int 합개수 = log개수 + 모음개수;
-            long 합바이트 = log바이트 + 모음바이트;
+            폴더안파일모음(안전콤바인(자료폴더, "error_reports"), false, out int 보고개수, out long 보고바이트);
+            int 합개수 = log개수 + 보고개수;
+            long 합바이트 = log바이트 + 보고바이트;
 
             var selftest = 안전콤바인(자료폴더, "selftest.txt");
             if (파일있나(selftest))

@@ -26,7 +26,7 @@ namespace SupportConsole.Core
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextLengthW(IntPtr 창);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextW(IntPtr 창, StringBuilder 글, int 최대);
         [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr 창, out uint 프로세스번호);
-        [DllImport("user32.dll")] private static extern bool PostMessageW(IntPtr 창, int 소식, IntPtr 가, IntPtr 나);
+        [DllImport("user32.dll")] private static extern bool PostMessageW(IntPtr 창, int 소식, IntPtr wParam, IntPtr lParam);
         [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr 창, int 모양);
 
         // ----- 본체 창 -----

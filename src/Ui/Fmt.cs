@@ -17,13 +17,13 @@ namespace SupportConsole.Ui
         public static string Digits(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            var 만든이 = new StringBuilder(s.Length);
+            var 숫자들 = new StringBuilder(s.Length);
             foreach (var 칸 in s)
             {
-                if (칸 >= '0' && 칸 <= '9') 만든이.Append(칸);
-                else if (칸 >= 전각0 && 칸 <= 전각9) 만든이.Append((char)('0' + (칸 - 전각0)));   // 전각 숫자도 읽는 사람에게는 숫자
+                if (칸 >= '0' && 칸 <= '9') 숫자들.Append(칸);
+                else if (칸 >= 전각0 && 칸 <= 전각9) 숫자들.Append((char)('0' + (칸 - 전각0)));   // 전각 숫자도 읽는 사람에게는 숫자
             }
-            return 만든이.ToString();
+            return 숫자들.ToString();
         }
 
         /// <summary>
@@ -68,16 +68,16 @@ namespace SupportConsole.Ui
             string 숫자만 = Digits(s);
             // Three digits or fewer need no spacing, and non-digit input yields "".
             if (숫자만.Length <= 3) return 숫자만;
-            var 만든이 = "";
+            var 띄운글 = "";
             // Grouping from the end leaves any short group in front: "123456789" gives "123 456
             // 789", "1234567" gives "1 234 567".
             for (int 끝 = 숫자만.Length; 끝 > 0; 끝 -= 3)                    // 뒤에서부터(국제 표기)
             {
                 int 시작 = 끝 - 3 < 0 ? 0 : 끝 - 3;
                 var 조각 = 숫자만.Substring(시작, 끝 - 시작);
-                만든이 = 만든이.Length == 0 ? 조각 : 조각 + " " + 만든이;
+                띄운글 = 띄운글.Length == 0 ? 조각 : 조각 + " " + 띄운글;
             }
-            return 만든이;
+            return 띄운글;
         }
     }
 }
