@@ -71,7 +71,7 @@ namespace SupportConsole.Ui
         public static Func<string, IntPtr> 원격창찾는법 { get; set; } = 원격창.찾기;
         public static Func<IntPtr, bool> 원격창살았나보는법 { get; set; } = 원격창.살아있나;
         public static Func<IntPtr, string> 원격창제목보는법 { get; set; } = 원격창.제목;
-        public static TimeSpan 설치묻기간격 { get; set; } = TimeSpan.FromSeconds(5);
+        public static TimeSpan 설치묻기간격 { get; set; } = TimeSpan.FromSeconds(설치다시연결.묻는간격초);
         public static TimeSpan 다시연결전기다림 { get; set; } = TimeSpan.FromSeconds(5);
         public static TimeSpan 끊긴창기다림 { get; set; } = TimeSpan.FromSeconds(60);
         public static Func<IntPtr, bool> 원격창닫는법 { get; set; } = 원격창.닫기신호;
@@ -374,7 +374,7 @@ namespace SupportConsole.Ui
                     await 끊긴원격창닫기();
                 }
                 if (_닫혔다) { return; }
-                bool 기록못남김 = await 기록남기기();
+                bool 서버대답없음 = await 기록남기기();
                 if (_닫혔다) { return; } // 기록을 남기는 동안 창을 닫았으면 띄우지 않는다
                 접속단추.Content = "RustDesk 를 찾는 중…";
                 string 경로 = RustDesk위치();
@@ -390,7 +390,7 @@ namespace SupportConsole.Ui
                 }
                 string 띄울비밀번호 = null;
                 int? 비밀번호거래처 = 비밀번호받을거래처();
-                bool 비밀번호를물었다 = 비밀번호거래처.HasValue && 본체도난다 && !기록못남김 && 본체창있나보는법();
+                bool 비밀번호를물었다 = 비밀번호거래처.HasValue && 본체도난다 && !서버대답없음 && 본체창있나보는법();
                 if (비밀번호를물었다)
                 {
                     접속단추.Content = "무인 접속 비밀번호를 받는 중…";
@@ -455,12 +455,12 @@ namespace SupportConsole.Ui
 
             FrameworkElement 첫째글상자 = null;
             FrameworkElement 마지막글상자 = null;
-            foreach (FrameworkElement 몫요소 in new FrameworkElement[] { 비밀번호자리, 문구, 조용한문구, 저장제안칸, 적기칸 })
+            foreach (FrameworkElement 글상자 in new FrameworkElement[] { 비밀번호자리, 문구, 조용한문구, 저장제안칸, 적기칸 })
             {
-                if (몫요소 != null && 몫요소.Visibility == Visibility.Visible)
+                if (글상자 != null && 글상자.Visibility == Visibility.Visible)
                 {
-                    if (첫째글상자 == null) { 첫째글상자 = 몫요소; }
-                    마지막글상자 = 몫요소;
+                    if (첫째글상자 == null) { 첫째글상자 = 글상자; }
+                    마지막글상자 = 글상자;
                 }
             }
             if (마지막글상자 == null) { return; }
@@ -613,7 +613,7 @@ namespace SupportConsole.Ui
         {
             if (적기알림 == null) { return; } // 글상자가 알림 줄보다 먼저 만들어진다(InitializeComponent)
             int 글길이 = 적기.다듬기(적을내용.Text).Length;
-            if (글길이 > 200)
+            if (글길이 > 적기.한도)
             {
                 적기알림쓰기(접속문구.너무길다(글길이));
             }
@@ -629,7 +629,7 @@ namespace SupportConsole.Ui
             if (_도는중) { 적기알림쓰기("접속하는 중입니다. 잠시 뒤에 다시 저장해 주세요."); return; }
             if (_기록번호 == 0) { 적기알림쓰기("기록이 서버에 올라간 뒤에 적을 수 있습니다."); return; }
             string 글 = 적기.다듬기(적을내용.Text);
-            if (글.Length > 200) { 적기알림쓰기(접속문구.너무길다(글.Length)); return; }
+            if (글.Length > 적기.한도) { 적기알림쓰기(접속문구.너무길다(글.Length)); return; }
             if (글.Length == 0 && _적어둔기록번호 != _기록번호) { 적기알림쓰기("적을 내용을 먼저 써 주세요."); return; }
             _적는중 = true;
             적기저장단추.IsEnabled = false;

@@ -1,8 +1,7 @@
 using System;
 using System.Windows;
 using SupportConsole.Core;
-using WpfControls = System.Windows.Controls;
-using WpfTextBox = System.Windows.Controls.TextBox;
+using System.Windows.Controls;
 
 namespace SupportConsole.Ui
 {
@@ -205,7 +204,7 @@ namespace SupportConsole.Ui
             base.OnClosed(e);
         }
 
-        private void 번호칸글자바뀜(object sender, WpfControls.TextChangedEventArgs e)
+        private void 번호칸글자바뀜(object sender, TextChangedEventArgs e)
         {
             번호미리보기갱신();
         }
@@ -255,7 +254,7 @@ namespace SupportConsole.Ui
         }
 
         /// <summary>칸 글의 앞뒤 빈칸을 뗀다.</summary>
-        private static void 공백정리(WpfTextBox 칸)
+        private static void 공백정리(TextBox 칸)
         {
             var 다듬은것 = (칸.Text ?? "").Trim();
             if (칸.Text != 다듬은것)
@@ -346,7 +345,7 @@ namespace SupportConsole.Ui
         }
 
         /// <summary>칸에 커서를 두고 글 끝으로 옮긴다 — 잠긴 칸은 건너뛴다.</summary>
-        private static void 커서두기(WpfTextBox 칸)
+        private static void 커서두기(TextBox 칸)
         {
             // A disabled field, such as the locked number, cannot take focus, so the cursor is
             // left where it is.

@@ -110,17 +110,17 @@ namespace SupportConsole.Ui
             가운데알림(불러오는중);
             try
             {
-                var 받은치례 = await _세션.Api.GetCustomersAsync();
+                var 응답 = await _세션.Api.GetCustomersAsync();
                 _답이왔나 = true;
                 if (_창이닫혔다) return;
 
-                if (받은치례.NeedLogin)
+                if (응답.NeedLogin)
                 {
                     로그인화면으로보내기();
                     return;
                 }
 
-                if (받은치례.Offline)
+                if (응답.Offline)
                 {
                     // 보기 전용 — 접속할 때 기록을 남길 길이 없다.
                     _전체 = _세션.Cache.LoadCustomers() ?? new List<Customer>();
@@ -132,16 +132,16 @@ namespace SupportConsole.Ui
                     return;
                 }
 
-                if (!받은치례.Ok)
+                if (!응답.Ok)
                 {
                     읽기전용으로(false);
-                    _못불러온까닭 = 받은치례.Message;
-                    조용한알림(받은치례.Message);
+                    _못불러온까닭 = 응답.Message;
+                    조용한알림(응답.Message);
                     거르기();
                     return;
                 }
 
-                _전체 = 받은치례.Value ?? new List<Customer>();
+                _전체 = 응답.Value ?? new List<Customer>();
                 읽기전용으로(false);
                 _못불러온까닭 = null;
 
@@ -348,22 +348,22 @@ namespace SupportConsole.Ui
             if (_읽기전용) return;     // 서버에 붙지 않은 동안은 읽지 않는다
             if (_도는중) return;       // 다른 읽기·작업이 도는 동안은 건너뛴다
 
-            var 받은치례 = await _세션.Api.GetCustomersAsync();
+            var 응답 = await _세션.Api.GetCustomersAsync();
             // Everything checked before the await can change while waiting, so the checks are
             // repeated; an edit window, another read or an offline switch that began meanwhile
             // wins over this result.
             if (_창이닫혔다 || _도는중 || _수정창열림 || _읽기전용) return;
-            if (받은치례.NeedLogin)
+            if (응답.NeedLogin)
             {
                 로그인화면으로보내기();
                 return;
             }
-            if (!받은치례.Ok) return; // 조용히 다시 읽기는 실패해도 현재 목록을 그대로 둔다
+            if (!응답.Ok) return; // 조용히 다시 읽기는 실패해도 현재 목록을 그대로 둔다
             // The check runs after the response arrives, at the moment the table would be redrawn,
             // not when the read started.
             if (마우스누름보는법()) return; // 누르는 순간 목록이 밀리면 엉뚱한 줄을 누르게 된다 — 이번 읽기는 건너뛴다
 
-            var 새것 = 받은치례.Value ?? new List<Customer>();
+            var 새것 = 응답.Value ?? new List<Customer>();
 
             // 빠진 고객이나 지운 시각이 바뀐 때만 표를 다시 그린다.
             if (!지운것이바뀌었나(_전체, 새것)) return;
@@ -479,16 +479,16 @@ namespace SupportConsole.Ui
                 // 갖고 있는 한도로는 꽉 찼다 — 관리자가 한도를 바꿨을 수 있으니 내 정보를 한 번 더 받는다.
                 try
                 {
-                    var 받은치례 = await _세션.Api.GetMeAsync();
+                    var 응답 = await _세션.Api.GetMeAsync();
                     if (_창이닫혔다) return;
-                    if (받은치례.NeedLogin)
+                    if (응답.NeedLogin)
                     {
                         로그인화면으로보내기();
                         return;
                     }
-                    if (받은치례.Ok && 받은치례.Value != null)
+                    if (응답.Ok && 응답.Value != null)
                     {
-                        _세션.Me.CustomerLimit = 받은치례.Value.CustomerLimit;
+                        _세션.Me.CustomerLimit = 응답.Value.CustomerLimit;
                     }
                 }
                 catch (Exception 예외)
@@ -581,12 +581,12 @@ namespace SupportConsole.Ui
 
             // 지우기 직전에 그 고객의 접속 기록을 한 번 센다 — 그 수를 물음에 넣는다.
             줄작업시작("접속 기록을 세는 중…");
-            Core.ApiResult<Core.CountBody> 건수치례;
+            Core.ApiResult<Core.CountBody> 건수응답;
             // The try/finally resets the wait cursor and unlocks the buttons even if the count
             // request throws.
             try
             {
-                건수치례 = await _세션.Api.GetLogCountAsync(고객.Id);
+                건수응답 = await _세션.Api.GetLogCountAsync(고객.Id);
             }
             finally
             {
@@ -594,14 +594,14 @@ namespace SupportConsole.Ui
             }
             if (_창이닫혔다) return;
 
-            if (건수치례.NeedLogin)
+            if (건수응답.NeedLogin)
             {
                 로그인화면으로보내기();
                 return;
             }
-            if (!건수치례.Ok)
+            if (!건수응답.Ok)
             {
-                Say.Tell(창, 건수치례.Message);
+                Say.Tell(창, 건수응답.Message);
                 // After a failed count or hide, the list is read again so the table matches the
                 // server.
                 Reload();
@@ -610,16 +610,16 @@ namespace SupportConsole.Ui
 
             // The confirmation text includes the number of access records and whether unattended
             // access is on, both taken just before asking.
-            if (!Say.Ask(창, 지움확인.문구(고객.Name, 건수치례.Value.Count, 고객.Unattended)))
+            if (!Say.Ask(창, 지움확인.문구(고객.Name, 건수응답.Value.Count, 고객.Unattended)))
             {
                 return;
             }
 
             줄작업시작("지우는 중…");
-            Core.ApiResult<Core.DeleteResult> 받은치례;
+            Core.ApiResult<Core.DeleteResult> 응답;
             try
             {
-                받은치례 = await _세션.Api.HideCustomerAsync(고객.Id);
+                응답 = await _세션.Api.HideCustomerAsync(고객.Id);
             }
             finally
             {
@@ -627,20 +627,20 @@ namespace SupportConsole.Ui
             }
             if (_창이닫혔다) return;
 
-            if (받은치례.NeedLogin)
+            if (응답.NeedLogin)
             {
                 로그인화면으로보내기();
                 return;
             }
-            if (!받은치례.Ok)
+            if (!응답.Ok)
             {
-                Say.Tell(창, 받은치례.Message);
+                Say.Tell(창, 응답.Message);
                 Reload();
                 return;
             }
 
             // 무인 접속을 목록에서 지웠으면 고객 PC 쪽에 비밀번호가 남았다고 알린다.
-            if (받은치례.Value.UnattendedCleared) Say.Tell(창, 무인접속이남았다);
+            if (응답.Value.UnattendedCleared) Say.Tell(창, 무인접속이남았다);
             Reload();
         }
 
