@@ -46,8 +46,8 @@ namespace SupportConsole.Ui
 
         private static string 본체켜기(string 자리)
         {
-            string 새창 = 원격창.새창설정쓰기(원격창.로컬설정자리());
-            if (새창 != null) Log.남기기("", 새창);
+            string 새창설정기록 = 원격창.새창설정쓰기(원격창.로컬설정자리());
+            if (새창설정기록 != null) Log.남기기("", 새창설정기록);
             var 지우는법 = 기록다지우는법;
             if (지우는법 != null && !RustDesk.본체가도나())
             {
@@ -169,10 +169,10 @@ namespace SupportConsole.Ui
                 if (멈춰야하나) return;
                 string 띄울자리 = await Task.Run(() => 본체자리고르는법(_세션.Settings.RustDeskPath));
                 if (멈춰야하나 || 띄울자리 == null) return;
-                string 텔레메트리기록 = await Task.Run(() => 본체켜는법(띄울자리));
+                string 켜기실패글 = await Task.Run(() => 본체켜는법(띄울자리));
                 if (멈춰야하나) return;
 
-                준비줄보이기(자동받기문구.이어붙이기(바꾼말, 텔레메트리기록 ?? "원격 프로그램(RustDesk)을 켰습니다. 접속하려면 켜 둔 채로 두세요."));
+                준비줄보이기(자동받기문구.이어붙이기(바꾼말, 켜기실패글 ?? "원격 프로그램(RustDesk)을 켰습니다. 접속하려면 켜 둔 채로 두세요."));
             }
             catch (Exception 오류)
             {
@@ -590,8 +590,8 @@ namespace SupportConsole.Ui
             _닫혔다 = true;
             if (_새판보기 != null) _새판보기.Stop();
             Mouse.OverrideCursor = null;
-            var 받기 = _받기멈춤;
-            if (받기 != null) { try { 받기.Cancel(); } catch (ObjectDisposedException) { } }
+            var 받기멈춤 = _받기멈춤;
+            if (받기멈춤 != null) { try { 받기멈춤.Cancel(); } catch (ObjectDisposedException) { } }
             base.OnClosed(e);
             if (_로그인화면으로)
             {

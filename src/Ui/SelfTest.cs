@@ -162,8 +162,8 @@ public static class 자가점검
     /// <summary>설정을 따로 만든 폴더에 쓰고 다시 읽는다. PC 에 새겨 두는 경로가 도는지 확인한다.</summary>
     private static 점검결과 설정점검(string 점검폴더)
     {
-        var 기록 = new Settings(점검폴더) { RustDeskPath = "C:\\점검용\\rustdesk.exe" };
-        var 실패글 = 기록.Save();
+        var 설정 = new Settings(점검폴더) { RustDeskPath = "C:\\점검용\\rustdesk.exe" };
+        var 실패글 = 설정.Save();
         if (실패글 != null) return new 점검결과 { 통과 = false, 한말 = 실패글 };
 
         var 다시 = new Settings(점검폴더);
@@ -218,8 +218,8 @@ public static class 자가점검
 
         // 서버가 받았으면 쌓이지 않는다. 보낸 뒤 새로 생긴 파일이 없으면 받은 것이다.
         string? 쌓인것 = null;
-        var 잰곳 = Stopwatch.StartNew();
-        while (잰곳.ElapsedMilliseconds < 보고기다리는밀리초)
+        var 시계 = Stopwatch.StartNew();
+        while (시계.ElapsedMilliseconds < 보고기다리는밀리초)
         {
             Thread.Sleep(200);
             쌓인것 = Directory.GetFiles(보관폴더, "*.json").FirstOrDefault(하나 => !보내기전.Contains(하나));

@@ -87,18 +87,18 @@ namespace SupportConsole.Ui
 
         void 번호미리보기갱신()
         {
-            var 자리 = Fmt.Digits(번호칸.Text);
-            번호미리보기.Text = 자리.Length == 0
+            var 숫자만 = Fmt.Digits(번호칸.Text);
+            번호미리보기.Text = 숫자만.Length == 0
                 ? ""
-                : Fmt.RustdeskId(자리) + " 로 저장됩니다";
+                : Fmt.RustdeskId(숫자만) + " 로 저장됩니다";
         }
 
         // 손 떼면 모양을 잡는다.
         void 번호칸떠남(object sender, RoutedEventArgs e)
         {
-            var 자리 = Fmt.Digits(번호칸.Text);
-            if (자리.Length == 0) return;
-            var 보기 = Fmt.RustdeskId(자리);
+            var 숫자만 = Fmt.Digits(번호칸.Text);
+            if (숫자만.Length == 0) return;
+            var 보기 = Fmt.RustdeskId(숫자만);
             // Assigning only when different avoids a needless TextChanged and caret reset.
             if (번호칸.Text != 보기) 번호칸.Text = 보기;
         }
@@ -322,27 +322,27 @@ namespace SupportConsole.Ui
             System.Collections.Generic.IEnumerable<Staff> 직원들)
         {
             if (직원들 == null) return false;
-            var 본명수 = false;
+            var 본직원있나 = false;
             foreach (var s in 직원들)
             {
                 if (s == null) continue;
                 // One staff member with an unknown count makes the whole answer unknown, so no
                 // warning is shown rather than a possibly false one.
                 if (s.PcCount == null) return false;
-                본명수 = true;
+                본직원있나 = true;
                 // Disabled staff still count as known but their PCs do not count, so a list where
                 // only disabled staff have PCs still warns.
                 if (!s.Disabled && s.PcCount.Value > 0) return false;
             }
             // False for an empty list or one holding only nulls: nobody was seen, so there is
             // nothing to warn about.
-            return 본명수;
+            return 본직원있나;
         }
 
         static string 사람(string 이름)
         {
-            var 토막 = (이름 ?? "").Trim();
-            return 토막.Length == 0 ? "이름 없는 직원" : 토막;
+            var 보인이름 = (이름 ?? "").Trim();
+            return 보인이름.Length == 0 ? "이름 없는 직원" : 보인이름;
         }
     }
 

@@ -209,8 +209,8 @@ namespace SupportConsole.Ui
                 Say.Tell(창, 직원문구.초기화했는데비밀번호가안왔다);
             else
             {
-                var 보여 = new TempPasswordWindow(창, 줄.진짜이름, 줄.아이디, 임시);
-                보여.ShowDialog();
+                var 비밀번호창 = new TempPasswordWindow(창, 줄.진짜이름, 줄.아이디, 임시);
+                비밀번호창.ShowDialog();
             }
             // TempPasswordWindow is modal; the window may have closed while it was open, so this
             // is checked again before reloading.
@@ -328,20 +328,20 @@ namespace SupportConsole.Ui
 
             // 지워질 기록의 수를 먼저 세어 확인 글에 넣는다.
             줄작업시작(직원문구.세는중);
-            ApiResult<StaffCounts> 셈;
-            try { 셈 = await _세션.Api.GetStaffCountsAsync(줄.Id); }
+            ApiResult<StaffCounts> 센결과;
+            try { 센결과 = await _세션.Api.GetStaffCountsAsync(줄.Id); }
             finally { 줄작업끝(); }
 
             if (_창이닫혔다) return;
-            if (셈.NeedLogin) { 로그인화면으로보내기(); return; }
+            if (센결과.NeedLogin) { 로그인화면으로보내기(); return; }
             // Counting failed, so the delete is never asked; the list is reloaded because the
             // staff member may already be gone.
-            if (!셈.Ok) { Say.Tell(창, 셈.Message); Reload(); return; }
+            if (!센결과.Ok) { Say.Tell(창, 센결과.Message); Reload(); return; }
 
             // Value is read straight off an Ok result; if the server sent no body, this line
             // fails.
             string 설명 = 직원문구.삭제확인(줄.진짜이름, 줄.아이디, 줄.중지됨,
-                셈.Value.PcCount, 셈.Value.LogCount, 셈.Value.CustomerCount);
+                센결과.Value.PcCount, 센결과.Value.LogCount, 센결과.Value.CustomerCount);
             if (!Say.Ask(창, 설명)) return;
 
             줄작업시작(직원문구.삭제하는중);

@@ -119,12 +119,12 @@ namespace SupportConsole.Ui
             var 후보 = Wipe.후보만들기(_자료폴더, RustDesk흔적체크.IsChecked == true, _원본목록);
             string 자료 = _자료폴더, 앱 = _앱데이터, 로컬 = _로컬앱데이터;
 
-            List<도는것> 파일있음;
-            try { 파일있음 = await Task.Run(() => 켜진것끄기.찾기(후보, 자료, 앱, 로컬)); }
+            List<도는것> 켜진것들;
+            try { 켜진것들 = await Task.Run(() => 켜진것끄기.찾기(후보, 자료, 앱, 로컬)); }
             catch (Exception) { return; }
             if (_닫혔다 || 차례 != _끌것확인차례) return;                 // 창을 닫았거나 뒤의 확인이 이겼다
 
-            _끌것있음 = 파일있음.Count > 0;
+            _끌것있음 = 켜진것들.Count > 0;
             // 없으면 숨긴다
             끌것문구.Visibility = _끌것있음 ? Visibility.Visible : Visibility.Hidden;
         }
@@ -194,11 +194,11 @@ namespace SupportConsole.Ui
             }
 
             // 2) 고른 PC 를 서버 목록에서도 뺀다 — 지운 뒤에는 서버와 맞지 않는다.
-            string 로그아웃막힘 = await 고른PC빼기();
+            string PC빼기막힘 = await 고른PC빼기();
             if (_닫혔다) return;
-            if (로그아웃막힘 != null)
+            if (PC빼기막힘 != null)
             {
-                알리기그리고풀기(로그아웃막힘);
+                알리기그리고풀기(PC빼기막힘);
                 return;
             }
 
@@ -216,7 +216,7 @@ namespace SupportConsole.Ui
             // 끄기와 지우기는 백그라운드로 보내고, 결과창은 기다렸다가 띄운다.
             bool 흔적포함 = RustDesk흔적체크.IsChecked == true;
             var 후보 = Wipe.후보만들기(_자료폴더, 흔적포함, _원본목록);
-            string 지운자료폴더 = _자료폴더, 지운앱데이터 = _앱데이터, 지운로컬 = _로컬앱데이터;
+            string 자료 = _자료폴더, 앱 = _앱데이터, 로컬 = _로컬앱데이터;
             _지우기끝났다 = true;            // 이제 창을 닫으면 앱을 끝낸다
             _끄고지우는중 = true;            // 지우는 동안은 창을 닫지 못하게
             Tuple<끈결과, 지운결과> 결과묶음;
@@ -227,13 +227,13 @@ namespace SupportConsole.Ui
                 결과묶음 = await Task.Run(() =>
                 {
                     끈결과 끈;
-                    try { 끈 = 끄는법(후보, 지운자료폴더, 지운앱데이터, 지운로컬); }
-                    catch (Exception m)
+                    try { 끈 = 끄는법(후보, 자료, 앱, 로컬); }
+                    catch (Exception 오류)
                     {
-                        try { Log.남기기("", m); } catch (Exception) { }
+                        try { Log.남기기("", 오류); } catch (Exception) { }
                         끈 = new 끈결과();
                     }
-                    지운결과 정리 = Wipe.지우기(후보, 지운자료폴더, 지운앱데이터, 지운로컬);
+                    지운결과 정리 = Wipe.지우기(후보, 자료, 앱, 로컬);
                     return Tuple.Create(끈, 정리);
                 });
             }
