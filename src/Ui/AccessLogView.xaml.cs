@@ -63,13 +63,13 @@ namespace SupportConsole.Ui
 
             string 시작;
             string 끝;
-            string 빈칸;
+            string 알림문구;
             // Missing or reversed dates are shown as a failure message without reaching the
             // server.
             if (!기간.보낼값(시작날짜.SelectedDate, 끝날짜.SelectedDate,
-                out 시작, out 끝, out 빈칸))
+                out 시작, out 끝, out 알림문구))
             {
-                못불러왔다(빈칸);
+                못불러왔다(알림문구);
                 return;
             }
 

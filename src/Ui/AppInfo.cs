@@ -39,8 +39,8 @@ namespace SupportConsole.Ui
 
         public static string WindowTitle(string screen)
         {
-            var 매김 = Name + " v" + Version;
-            return string.IsNullOrEmpty(screen) ? 매김 : 매김 + " - " + screen;
+            var 기본제목 = Name + " v" + Version;
+            return string.IsNullOrEmpty(screen) ? 기본제목 : 기본제목 + " - " + screen;
         }
     }
 }

@@ -26,7 +26,7 @@ namespace SupportConsole.Ui
             string lower = q.ToLowerInvariant();
             // Only the digits of the query are compared with the digits of the ID, so "123 456"
             // matches an ID containing 123456. A query with no digits skips the ID match.
-            string text = Fmt.Digits(q);
+            string digits = Fmt.Digits(q);
             return all.Where(delegate(Customer c)
             {
                 if (c == null)
@@ -45,7 +45,7 @@ namespace SupportConsole.Ui
                 {
                     return true;
                 }
-                if (text.Length > 0 && Fmt.Digits(c.RustdeskId).Contains(text))
+                if (digits.Length > 0 && Fmt.Digits(c.RustdeskId).Contains(digits))
                 {
                     return true;
                 }

@@ -38,23 +38,23 @@ namespace SupportConsole.Ui
         {
             // Name and note are trimmed before the length checks, so surrounding spaces never
             // count against the limits.
-            string size = (name ?? "").Trim();
-            string text = (memo ?? "").Trim();
-            if (size.Length == 0)
+            string trimmedName = (name ?? "").Trim();
+            string trimmedMemo = (memo ?? "").Trim();
+            if (trimmedName.Length == 0)
             {
                 return 틀림(Field.Name, "고객 이름을 넣어 주세요.");
             }
-            if (size.Length > 이름최대)
+            if (trimmedName.Length > 이름최대)
             {
                 return 틀림(Field.Name, "고객 이름이 너무 깁니다. " + 이름최대 + "자 안으로 줄여 주세요.");
             }
             // A non-null string from the ID check is its error message and is shown as is.
-            string text2 = RustdeskIdCheck.문제(rustdeskId);
-            if (text2 != null)
+            string idProblem = RustdeskIdCheck.문제(rustdeskId);
+            if (idProblem != null)
             {
-                return 틀림(Field.RustdeskId, text2);
+                return 틀림(Field.RustdeskId, idProblem);
             }
-            if (text.Length > 메모최대)
+            if (trimmedMemo.Length > 메모최대)
             {
                 return 틀림(Field.Memo, "메모가 너무 깁니다. " + 메모최대 + "자 안으로 줄여 주세요.");
             }

@@ -115,10 +115,10 @@ public partial class MyPcWindow : Window
                 알리기(결과.Message);
                 return;
             }
-            var 자리 = 저장하기(번호);
-            if (자리 != null)
+            var 저장오류 = 저장하기(번호);
+            if (저장오류 != null)
             {
-                Log.남기기("", 자리);
+                Log.남기기("", 저장오류);
             }
             등록했다 = true;
             끝났다고알리기();

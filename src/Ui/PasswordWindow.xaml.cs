@@ -97,7 +97,7 @@ public partial class PasswordWindow : Window
         try
         {
             var 결과 = await _세션.Api.ChangeMyPasswordAsync(
-                _강제 ? (string)null : 지금비밀번호칸.Password,
+                _강제 ? null : 지금비밀번호칸.Password,
                 새비밀번호칸.Password);
             칸비우기();
             if (_닫혔다)
@@ -115,7 +115,7 @@ public partial class PasswordWindow : Window
                     return;
                 }
                 알리기(결과.Message);
-                (_강제 ? (Control)새비밀번호칸 : 지금비밀번호칸).Focus();
+                (_강제 ? 새비밀번호칸 : 지금비밀번호칸).Focus();
                 return;
             }
             if (결과.Value.Staff != null)

@@ -117,16 +117,16 @@ namespace SupportConsole.Ui
 
         private void 찾아보기누름(object sender, RoutedEventArgs e)
         {
-            string 골라 = RustDesk고르기.고르기(this);
-            if (골라 == null) return;                       // 아무 것도 안 고름
+            string 고른파일 = RustDesk고르기.고르기(this);
+            if (고른파일 == null) return;                       // 아무 것도 안 고름
             // Such a file is refused before it reaches the path box, so it cannot be saved.
-            if (RustDesk.망가진긴이름인가(골라))
+            if (RustDesk.망가진긴이름인가(고른파일))
             {
                 알리기("이름 끝에 (1) 이 붙은 파일은 쓸 수 없습니다 — 처음 받은 파일을 고르거나 안내 페이지에서 다시 받아 주세요.");
                 return;
             }
             문구숨기기();
-            위치칸.Text = 골라;
+            위치칸.Text = 고른파일;
         }
 
         private async void 저장누름(object sender, RoutedEventArgs e)
@@ -181,12 +181,12 @@ namespace SupportConsole.Ui
             // The order keeps the local file from getting ahead of a refused server change.
             _설정.ServerUrl = 주소;
             _설정.RustDeskPath = (위치칸.Text ?? "").Trim();
-            string 되돌림 = _설정.Save();
-            if (되돌림 != null)
+            string 저장오류 = _설정.Save();
+            if (저장오류 != null)
             {
                 // 실패해도 창을 닫지 않는다 — 고쳐서 다시 저장할 수 있게
                 // (닫으면 「설정이 저장되었습니다」만 남고 조용히 안 남아 있던 일이 있었다)
-                알리기(되돌림);
+                알리기(저장오류);
                 return;
             }
             // This is set only after a successful file save, so a failed save never tells the

@@ -116,8 +116,8 @@ namespace SupportConsole.Ui
                 }
                 else
                 {
-                    TempPasswordWindow 보이기 = new TempPasswordWindow(this, 보일이름, 보일아이디, 임시);
-                    보이기.ShowDialog();
+                    TempPasswordWindow 비밀번호창 = new TempPasswordWindow(this, 보일이름, 보일아이디, 임시);
+                    비밀번호창.ShowDialog();
                 }
                 // Checked again because the password dialog is modal, and this window may close
                 // while it is open.

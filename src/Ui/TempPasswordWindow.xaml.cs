@@ -89,12 +89,12 @@ namespace SupportConsole.Ui
 
         public static string 누구(string 이름, string 아이디)
         {
-            string 이름들쑥 = (이름 ?? "").Trim();
-            string 아이디들쑥 = (아이디 ?? "").Trim();
-            if (이름들쑥.Length == 0 && 아이디들쑥.Length == 0) return "새 직원의 임시 비밀번호입니다.";
-            if (이름들쑥.Length == 0) return "로그인 아이디 " + 아이디들쑥 + " 의 임시 비밀번호입니다.";
-            if (아이디들쑥.Length == 0) return 이름들쑥 + " 님의 임시 비밀번호입니다.";
-            return 이름들쑥 + " 님 (로그인 아이디 " + 아이디들쑥 + ") 의 임시 비밀번호입니다.";
+            string 다듬은이름 = (이름 ?? "").Trim();
+            string 다듬은아이디 = (아이디 ?? "").Trim();
+            if (다듬은이름.Length == 0 && 다듬은아이디.Length == 0) return "새 직원의 임시 비밀번호입니다.";
+            if (다듬은이름.Length == 0) return "로그인 아이디 " + 다듬은아이디 + " 의 임시 비밀번호입니다.";
+            if (다듬은아이디.Length == 0) return 다듬은이름 + " 님의 임시 비밀번호입니다.";
+            return 다듬은이름 + " 님 (로그인 아이디 " + 다듬은아이디 + ") 의 임시 비밀번호입니다.";
         }
     }
 }

@@ -15,7 +15,7 @@ namespace SupportConsole.Ui
 
             // The range is inclusive: 6 and 16 digits pass, 5 and 17 fail. Separators do not
             // count, since only digits are measured.
-            return 숫자만.Length >= 6 && 숫자만.Length <= 16;
+            return 숫자만.Length >= RustdeskIdCheck.최소자리 && 숫자만.Length <= RustdeskIdCheck.최대자리;
         }
 
         /// <summary>

@@ -24,46 +24,39 @@ namespace SupportConsole.Ui
             int? 지금담당,
             string? 지금담당이름)
         {
-            var 책 = new List<항목>();
-            책.Add(new 항목(null, 없음글));
-            // 나가 and 책 are the same list; rows added through 나가 end up in the returned list.
-            var 나가 = 책;
+            var 줄들 = new List<항목>();
+            줄들.Add(new 항목(null, 없음글));
 
             // A null list acts as empty. Null and disabled entries are dropped, and names sort by
             // the current culture with null names treated as empty.
-            var 살아가 = (직원들 ?? new List<Staff>())
+            var 살아있는직원 = (직원들 ?? new List<Staff>())
                 .Where(s => s != null && !s.Disabled)
                 .OrderBy(s => s.Name ?? "", StringComparer.CurrentCulture)
                 .ToList();
 
-            foreach (var 줄 in 살아가)
+            foreach (var 줄 in 살아있는직원)
             {
-                나가.Add(new 항목(줄.Id, 줄.Name + (줄.IsAdmin ? " (관리자)" : "")));
+                줄들.Add(new 항목(줄.Id, 줄.Name + (줄.IsAdmin ? " (관리자)" : "")));
             }
 
             // An owner missing from the active list, because disabled or deleted, is appended at
             // the end so the current choice can still be shown and kept. Example: owner 7 with no
             // name becomes "직원 7 (중지됨)".
-            if (지금담당.HasValue && 살아가.All(s => s.Id != 지금담당.Value))
+            if (지금담당.HasValue && 살아있는직원.All(s => s.Id != 지금담당.Value))
             {
-                나가.Add(new 항목(
+                줄들.Add(new 항목(
                     지금담당,
                     (!string.IsNullOrWhiteSpace(지금담당이름) ? 지금담당이름 : "직원 " + 지금담당) + " (중지됨)"));
             }
 
-            return 책;
+            return 줄들;
         }
 
         /// <summary>처음 고른 자리 — 지금 담당의 줄, 없으면 첫 줄.</summary>
         public static int 처음자리(List<항목> 항목들, int? 지금담당)
         {
             // Comparing int? values means a null owner matches the first "담당 없음" row.
-            var 자리 = 항목들.FindIndex(x =>
-            {
-                var 줄담당 = x.Id;
-                var 찾는담당 = 지금담당;
-                return 줄담당 == 찾는담당;
-            });
+            var 자리 = 항목들.FindIndex(x => x.Id == 지금담당);
             // When no row matches, the first row, "담당 없음", is selected.
             return 자리 >= 0 ? 자리 : 0;
         }
@@ -71,11 +64,9 @@ namespace SupportConsole.Ui
         /// <summary>고른 담당이 처음과 다를 때만 서버로 보낸다.</summary>
         public static bool 보낼까(int? 고른것, int? 처음)
         {
-            var 고른담당 = 고른것;
-            var 처음담당 = 처음;
             // Lifted comparison: null to null is unchanged, and null to a number or back counts as
             // a change.
-            return 고른담당 != 처음담당;
+            return 고른것 != 처음;
         }
 
         /// <summary>담당 고르는 칸의 줄 하나.</summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using SupportConsole.Core;
-using 모음 = SupportConsole.Core.새판;
 
 /* 새판하기 — 로그인 뒤에 도는 새 판 감지.
 
@@ -83,12 +82,12 @@ namespace SupportConsole.Ui
         _지난못읽음 = null;                            // 다시 읽히면 다음에 나는 이상이 다시 기록된다
         판쪽지 쪽지 = 가져왔다.쪽지;
 
-        if (!모음.더높은가(쪽지.판, 지금판)) return new 새판판단 { 할일 = 새판할일.그대로, 쪽지 = 쪽지 };   // 안 알린다 — 쪽지는 든다
+        if (!새판.더높은가(쪽지.판, 지금판)) return new 새판판단 { 할일 = 새판할일.그대로, 쪽지 = 쪽지 };   // 안 알린다 — 쪽지는 든다
         if (고장이었나(쪽지)) return new 새판판단 { 할일 = 새판할일.그대로, 쪽지 = 쪽지 };                // 이미 고장난 새 판은 다시 받지 않는다
 
-        bool 만드는곳 = 모음.만드는곳인가(지금exe);
-        bool 쓰기가능 = 모음.쓸수있나(Path.GetDirectoryName(지금exe ?? ""));
-        return new 새판판단 { 할일 = 모음.무엇을할까(쪽지, 지금판, 만드는곳, 쓰기가능), 쪽지 = 쪽지 };
+        bool 만드는곳 = 새판.만드는곳인가(지금exe);
+        bool 쓰기가능 = 새판.쓸수있나(Path.GetDirectoryName(지금exe ?? ""));
+        return new 새판판단 { 할일 = 새판.무엇을할까(쪽지, 지금판, 만드는곳, 쓰기가능), 쪽지 = 쪽지 };
       }
       catch (Exception e)
       {
@@ -147,8 +146,8 @@ namespace SupportConsole.Ui
     }
 
     /* 시험이 받기·바꾸기·띄우기를 바꿔 끼울 수 있게 둔 자리 — 기본은 진짜 호출이다. */
-    public static Func<string, CancellationToken, Task<쪽지결과>> 쪽지받는법 { get; set; } = 모음.쪽지받기;
-    public static Func<string, 판쪽지, Action<long, long>, CancellationToken, Task<새판받기결과>> 받아두는법 { get; set; } = 모음.받아두기;
+    public static Func<string, CancellationToken, Task<쪽지결과>> 쪽지받는법 { get; set; } = 새판.쪽지받기;
+    public static Func<string, 판쪽지, Action<long, long>, CancellationToken, Task<새판받기결과>> 받아두는법 { get; set; } = 새판.받아두기;
     public static Func<string, string, string, string> 바꾸고띄우는법 { get; set; } = 바꾸고띄우기;
     public static Func<string, string, string> 띄우는법 { get; set; } = 새판바꾸기.띄우기;
     /// <summary>실패 알림(기록 + 오류 보고) — 기본은 진짜로 보낸다. 시험은 이 자리를 막아 진짜로 새지 않게 한다.</summary>

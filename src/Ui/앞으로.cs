@@ -12,9 +12,9 @@ namespace SupportConsole.Ui
         private const int SW_RESTORE = 9;
         private const int 살피는간격밀리초 = 200;
 
-        private delegate bool 창하나(IntPtr 창, IntPtr 덤);
+        private delegate bool EnumWindowsProc(IntPtr 창, IntPtr 덤);
 
-        [DllImport("user32.dll")] private static extern bool EnumWindows(창하나 받는법, IntPtr 덤);
+        [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc 받는법, IntPtr 덤);
         [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr 창);
         [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr 창);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextLengthW(IntPtr 창);

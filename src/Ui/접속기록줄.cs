@@ -43,8 +43,8 @@ namespace SupportConsole.Ui
         private static string 이름또는번호(string 이름, int? 번호, string 러스트번호)
         {
             if (!string.IsNullOrWhiteSpace(이름)) return 이름;
-            var 돕는 = 번호표시(번호, 러스트번호);
-            return 돕는.Length > 0 ? 돕는 : "(알 수 없음)";
+            var 번호글 = 번호표시(번호, 러스트번호);
+            return 번호글.Length > 0 ? 번호글 : "(알 수 없음)";
         }
 
         private static string 번호표시(int? 번호, string 러스트번호)
